@@ -79,7 +79,8 @@ namespace ValbeRia
                 if (env == null || !env.ContainsKey("__rpc")) return;
                 rpcId = Convert.ToInt32(env["__rpc"]);
                 var method = env.ContainsKey("method") ? Convert.ToString(env["method"]) : "";
-                var args = env.ContainsKey("args") ? env["args"] as object[] : null;
+                var list = env.ContainsKey("args") ? env["args"] as System.Collections.IList : null;
+                var args = list == null ? null : new System.Collections.ArrayList(list).ToArray();
 
                 object result = Dispatch(method, args);
                 Reply(rpcId, result, null);

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -77,7 +78,7 @@ namespace ValbeRia
 
                 try
                 {
-                    Application.Run(new MainForm(args));
+                    RunMainForm(args);
                     return 0;
                 }
                 catch (Exception ex)
@@ -91,6 +92,16 @@ namespace ValbeRia
                     GC.KeepAlive(mutex);
                 }
             }
+        }
+
+        /// <summary>
+        /// 主窗口单独放在这里：Mono 编译 Main 时会加载 MainForm 的字段类型（WebView2），
+        /// 旁边没有 WebView2 程序集的更新器副本就会在 Main 第一行之前失败。
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static void RunMainForm(string[] args)
+        {
+            Application.Run(new MainForm(args));
         }
     }
 }
