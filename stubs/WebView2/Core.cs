@@ -154,7 +154,7 @@ namespace Microsoft.Web.WebView2.Core
 
         public void PostWebMessageAsJson(string webMessageAsJson)
         {
-            lock (_toPage) _toPage.Add(webMessageAsJson);
+            _toPage.Add(webMessageAsJson);
         }
 
         public void OpenDefaultDownloadDialog() { IsDefaultDownloadDialogOpen = true; }
@@ -186,12 +186,9 @@ namespace Microsoft.Web.WebView2.Core
         /// <summary>取走宿主发给页面的消息。</summary>
         public string[] PageTakeMessages()
         {
-            lock (_toPage)
-            {
-                string[] all = _toPage.ToArray();
-                _toPage.Clear();
-                return all;
-            }
+            string[] all = _toPage.ToArray();
+            _toPage.Clear();
+            return all;
         }
 
         /// <summary>页面开始下载：发 DownloadStarting，没被取消就把 uri 取到处理器留下的路径。</summary>
