@@ -165,7 +165,8 @@ namespace ValbeRia
             try
             {
                 var psi = new System.Diagnostics.ProcessStartInfo(Application.ExecutablePath);
-                foreach (string a in _args) psi.Arguments += (psi.Arguments.Length > 0 ? " " : "") + a;
+                foreach (string a in _args)
+                    psi.Arguments += (psi.Arguments.Length > 0 ? " " : "") + "\"" + a + new string('\\', a.Length - a.TrimEnd('\\').Length) + "\"";
                 System.Diagnostics.Process.Start(psi);
             }
             catch (Exception ex) { Shell.Log("重启失败: " + ex.Message); }
@@ -388,9 +389,11 @@ namespace ValbeRia
             try
             {
                 var kind = e.PermissionKind;
-                if (kind == CoreWebView2PermissionKind.Microphone ||
+                bool fromHome = Uri.Compare(new Uri(e.Uri), new Uri(_home), UriComponents.SchemeAndServer,
+                    UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0;
+                if (fromHome && (kind == CoreWebView2PermissionKind.Microphone ||
                     kind == CoreWebView2PermissionKind.Camera ||
-                    kind == CoreWebView2PermissionKind.ClipboardRead)
+                    kind == CoreWebView2PermissionKind.ClipboardRead))
                     e.State = CoreWebView2PermissionState.Allow;
                 else
                     e.State = CoreWebView2PermissionState.Default;

@@ -115,7 +115,7 @@ namespace ValbeRia
                                                        e.BytesReceived,
                                                        e.TotalBytesToReceive);
                     };
-                    wc.DownloadFile(url, dest);
+                    wc.DownloadFileTaskAsync(url, dest).GetAwaiter().GetResult();
                 }
 
                 FileInfo fi = new FileInfo(dest);

@@ -79,8 +79,9 @@ namespace ValbeRia.Tests
                 Assert.True(core.PageOpenWindow("https://portal.test/report?id=1"));
                 Assert.Equal("https://portal.test/report?id=1", core.Source);
 
-                Assert.Equal(CoreWebView2PermissionState.Allow, core.PageRequestPermission(CoreWebView2PermissionKind.Camera));
-                Assert.Equal(CoreWebView2PermissionState.Default, core.PageRequestPermission((CoreWebView2PermissionKind)3));
+                Assert.Equal(CoreWebView2PermissionState.Allow, core.PageRequestPermission(core.Source, CoreWebView2PermissionKind.Camera));
+                Assert.Equal(CoreWebView2PermissionState.Default, core.PageRequestPermission(core.Source, (CoreWebView2PermissionKind)3));
+                Assert.Equal(CoreWebView2PermissionState.Default, core.PageRequestPermission("https://ads.test/frame", CoreWebView2PermissionKind.Camera));
 
                 core.PageProcessFailed((CoreWebView2ProcessFailedKind)1);
                 Assert.Contains("渲染进程异常: 1", File.ReadAllText(Shell.LogFile()));

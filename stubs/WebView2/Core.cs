@@ -101,6 +101,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2PermissionRequestedEventArgs : EventArgs
     {
+        public string Uri { get; internal set; }
         public CoreWebView2PermissionKind PermissionKind { get; internal set; }
         public CoreWebView2PermissionState State { get; set; }
     }
@@ -217,10 +218,10 @@ namespace Microsoft.Web.WebView2.Core
             ProcessFailed?.Invoke(this, new CoreWebView2ProcessFailedEventArgs { ProcessFailedKind = kind });
         }
 
-        /// <summary>页面申请权限：发 PermissionRequested，返回处理器给的状态。</summary>
-        public CoreWebView2PermissionState PageRequestPermission(CoreWebView2PermissionKind kind)
+        /// <summary>地址为 uri 的页面或框架申请权限：发 PermissionRequested，返回处理器给的状态。</summary>
+        public CoreWebView2PermissionState PageRequestPermission(string uri, CoreWebView2PermissionKind kind)
         {
-            var e = new CoreWebView2PermissionRequestedEventArgs { PermissionKind = kind };
+            var e = new CoreWebView2PermissionRequestedEventArgs { Uri = uri, PermissionKind = kind };
             PermissionRequested?.Invoke(this, e);
             return e.State;
         }
