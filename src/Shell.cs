@@ -31,8 +31,8 @@ namespace ValbeRia
             var cands = new List<string>();
             if (baseDir != null) cands.Add(Path.Combine(baseDir, "data"));
 
-            string lad = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            if (!string.IsNullOrEmpty(lad)) cands.Add(Path.Combine(lad, "ValbeRia"));
+            string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            if (!string.IsNullOrEmpty(localAppData)) cands.Add(Path.Combine(localAppData, "ValbeRia"));
 
             cands.Add(Path.Combine(Path.GetTempPath(), "ValbeRia"));
 
@@ -57,8 +57,8 @@ namespace ValbeRia
             }
 
             var cands = new List<string>();
-            string lad = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            if (!string.IsNullOrEmpty(lad)) cands.Add(Path.Combine(lad, "ValbeRia", "WebView2"));
+            string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            if (!string.IsNullOrEmpty(localAppData)) cands.Add(Path.Combine(localAppData, "ValbeRia", "WebView2"));
             string baseDir = ExeDir();
             if (baseDir != null) cands.Add(Path.Combine(baseDir, "data", "WebView2"));
             cands.Add(Path.Combine(Path.GetTempPath(), "ValbeRia", "WebView2"));
@@ -143,9 +143,9 @@ namespace ValbeRia
         public static bool HasArg(string[] args, string name)
         {
             if (args == null) return false;
-            string t1 = "--" + name;
+            string flag = "--" + name;
             foreach (var a in args)
-                if (string.Equals(a, t1, StringComparison.OrdinalIgnoreCase)) return true;
+                if (string.Equals(a, flag, StringComparison.OrdinalIgnoreCase)) return true;
             return false;
         }
 
@@ -267,9 +267,9 @@ namespace ValbeRia
                 Log("系统无关联，已弹出「打开方式」");
                 return true;
             }
-            catch (Exception exOA)
+            catch (Exception exOpenAs)
             {
-                Log("弹打开方式失败: " + exOA.Message);
+                Log("弹打开方式失败: " + exOpenAs.Message);
             }
 
             // ④ 兜底：定位到文件
@@ -345,8 +345,8 @@ namespace ValbeRia
 
             // 3) 常见盘符兜底
             var drives = new List<string>();
-            foreach (string L in new[] { "C", "D", "E", "F" })
-                drives.Add(L + ":\\");
+            foreach (string letter in new[] { "C", "D", "E", "F" })
+                drives.Add(letter + ":\\");
             // Every candidate is collected before any existence check. Roots on absent drives just
             // throw and are skipped.
             var fallbacks = new List<string>();
