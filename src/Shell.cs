@@ -155,8 +155,7 @@ namespace ValbeRia
             try
             {
                 // 直接读 exe 内嵌图标（最稳，免去纳入 csc 的 manifest 资源）
-                string exe = Application.ExecutablePath;
-                return Icon.ExtractAssociatedIcon(exe);
+                return Icon.ExtractAssociatedIcon(Application.ExecutablePath);
             }
             catch { return null; }
         }
@@ -190,7 +189,7 @@ namespace ValbeRia
         public static string Sanitize(string name)
         {
             if (string.IsNullOrWhiteSpace(name)) return "download_" + DateTime.Now.Ticks;
-            var sb = new System.Text.StringBuilder(name.Length);
+            var sb = new StringBuilder(name.Length);
             foreach (char c in name)
             {
                 // Control characters and the nine characters Windows rejects in file names become
